@@ -1,4 +1,4 @@
-using ZenmeNix;
+using SherpaOffice;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,0 +1,35 @@
+using System;
+using System.Threading;
+
+namespace NamedPipeWrapper.Threading
+{
+    /// <summary>
+    /// Runs one piece of work on a background thread and reports how it ended.
+    /// </summary>
+    internal class Worker
+    {
+        public event WorkerSucceededEventHandler Succeeded;
+        public event WorkerExceptionEventHandler Error;
+
+        public void DoWork(Action action)
+        {
+            Thread thread = new Thread(() => DoWorkImpl(action));
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        private void DoWorkImpl(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Error?.Invoke(e);
+                return;
+            }
+            Succeeded?.Invoke();
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using Newtonsoft.Json;
+using System;
+using System.Buffers.Binary;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace AlmeTix.Tests
+{
+    /// <summary>
+    /// Starts the host once, as Program does, with the working directory at stubs/ so that the
+    /// R7-Office stand-in is found; ends the stand-in editors that the tests started.
+    /// </summary>
+    public class AppFixture : IDisposable
+    {
+        public readonly List<int> Editors = new List<int>();
+
+        public AppFixture()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+                root = Path.GetDirectoryName(root);
+            Directory.SetCurrentDirectory(Path.Combine(root, "stubs"));
+            App.Start();
+        }
+
+        public PipeClient Connect()
+        {
+            return new PipeClient($"AlmeTix{App.CurrentSID}");
+        }
+
+        public void Dispose()
+        {
+            App.Stop();
+            foreach (int pid in Editors)
+            {
+                try
+                {
+                    Process.GetProcessById(pid).Kill();
+                }
+                catch { }
+            }
+        }
+    }
+
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture>
+    {
+    }
+
+    /// <summary>
+    /// A pipe client speaking the host's frames: a 4-byte big-endian length, then UTF-8 JSON.
+    /// </summary>
+    public class PipeClient : IDisposable
+    {
+        private readonly NamedPipeClientStream _stream;
+        private Task<string> _pending;
+
+        public PipeClient(string pipeName)
+        {
+            _stream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+            _stream.Connect(5000);
+        }
+
+        public void Send(params string[] parts)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(string.Join("\u001b", parts)));
+            byte[] header = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(header, data.Length);
+            _stream.Write(header);
+            _stream.Write(data);
+        }
+
+        /// <summary>
+        /// The next message, or null when none comes in time; a late one is kept for the next call.
+        /// </summary>
+        public string Receive(int milliseconds = 20000)
+        {
+            _pending ??= Task.Run(() =>
+            {
+                byte[] header = new byte[4];
+                _stream.ReadExactly(header);
+                byte[] data = new byte[BinaryPrimitives.ReadInt32BigEndian(header)];
+                _stream.ReadExactly(data);
+                return JsonConvert.DeserializeObject<string>(Encoding.UTF8.GetString(data));
+            });
+            if (!_pending.Wait(milliseconds))
+                return null;
+            string message = _pending.Result;
+            _pending = null;
+            return message;
+        }
+
+        public void Dispose()
+        {
+            _stream.Dispose();
+        }
+    }
+}
