@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace AlmeTix
 {
@@ -71,7 +72,8 @@ namespace AlmeTix
 
                 int[] editors_pre = GetAllEditors();
                 Process p = Process.Start(psI);
-                p.WaitForInputIdle(10000);
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                    p.WaitForInputIdle(10000);
                 int[] editors_post = GetAllEditors();
                 while (editors_pre.Length==editors_post.Length)
                 {

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -31,6 +32,30 @@ namespace AlmeTix.Tests
         public PipeClient Connect()
         {
             return new PipeClient($"AlmeTix{App.CurrentSID}");
+        }
+
+        /// <summary>
+        /// Sends command ESC payload as JSON and returns the reply's payload.
+        /// </summary>
+        public string Request(PipeClient client, string command, object payload)
+        {
+            client.Send(command, JsonConvert.SerializeObject(payload));
+            string[] reply = client.Receive().Split('\u001b');
+            Assert.Equal(command, reply[0]);
+            return reply[1];
+        }
+
+        /// <summary>
+        /// Opens or creates a document, checks that it succeeded and keeps its editor to end later.
+        /// </summary>
+        public JObject Open(PipeClient client, string command, string fileName)
+        {
+            JObject reply = JObject.Parse(Request(client, command, new { FileName = fileName }));
+            Assert.False((bool)reply["IsError"], (string)reply["ErrorMessage"]);
+            int processId = App.cWork.ListDocuments.Get2Id((string)reply["Id"]).ProcessId;
+            Editors.Add(processId);
+            Assert.Equal("editors", Process.GetProcessById(processId).ProcessName);
+            return reply;
         }
 
         public void Dispose()

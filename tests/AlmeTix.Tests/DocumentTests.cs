@@ -1,0 +1,124 @@
+using Newtonsoft.Json.Linq;
+using SherpaOffice;
+using System;
+using System.IO;
+using System.IO.Compression;
+using Xunit;
+
+namespace AlmeTix.Tests
+{
+    [Collection("App")]
+    public class DocumentTests
+    {
+        private readonly AppFixture _app;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "almetix-" + Guid.NewGuid().ToString("N"));
+
+        public DocumentTests(AppFixture app)
+        {
+            _app = app;
+            Directory.CreateDirectory(_folder);
+        }
+
+        private string File(string name)
+        {
+            return Path.Combine(_folder, name);
+        }
+
+        private static string Error(string reply)
+        {
+            JObject json = JObject.Parse(reply);
+            Assert.True((bool)json["IsError"]);
+            return (string)json["ErrorMessage"];
+        }
+
+        [Fact]
+        public void OpenStartsAnEditorForEachFile()
+        {
+            using PipeClient client = _app.Connect();
+            JObject first = _app.Open(client, "R7DocumentOpen", File("a.docx"));
+            JObject second = _app.Open(client, "R7DocumentOpen", File("b.docx"));
+
+            Assert.Equal(File("a.docx"), (string)first["FileName"]);
+            Assert.NotEqual((string)first["Id"], (string)second["Id"]);
+            Assert.NotEqual((int)first["ProcessId"], (int)second["ProcessId"]);
+            Assert.Equal((int)first["ProcessId"], App.cWork.ListDocuments.Get2Id((string)first["Id"]).ProcessId);
+        }
+
+        [Fact]
+        public void OpenWithoutR7OfficeFails()
+        {
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(_folder);
+            ClassR7 r7;
+            try
+            {
+                r7 = new ClassR7();
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+            DataRequest request = new DataRequest { FileName = File("a.docx") };
+            r7.R7DocumentOpen(ref request);
+
+            Assert.True(request.IsError);
+            Assert.Equal("R7-Office not found in R7-Office.", request.ErrorMessage);
+        }
+
+        [Fact]
+        public void CreateWritesTheTemplateAndOpensIt()
+        {
+            using PipeClient client = _app.Connect();
+            _app.Open(client, "R7DocumentCreate", File("new.docx"));
+            _app.Open(client, "R7DocumentCreate", File("new.xlsx"));
+
+            using (ZipArchive docx = ZipFile.OpenRead(File("new.docx")))
+                Assert.NotNull(docx.GetEntry("word/document.xml"));
+            using (ZipArchive xlsx = ZipFile.OpenRead(File("new.xlsx")))
+                Assert.NotNull(xlsx.GetEntry("xl/workbook.xml"));
+            Assert.Equal("The file format is not supported", Error(_app.Request(client, "R7DocumentCreate", new { FileName = File("new.txt") })));
+        }
+
+        [Fact]
+        public void ConnectFindsTheDocumentByFileName()
+        {
+            using PipeClient owner = _app.Connect();
+            using PipeClient other = _app.Connect();
+            string id = (string)_app.Open(owner, "R7DocumentOpen", File("connect.docx"))["Id"];
+
+            Assert.Equal(id, (string)JObject.Parse(_app.Request(other, "R7DocumentConnect", new { FileName = "connect.docx" }))["Id"]);
+            Assert.Equal("Document not found", Error(_app.Request(other, "R7DocumentConnect", new { FileName = "none.docx" })));
+        }
+
+        [Fact]
+        public void SaveRepliesOnlyForUnknownDocuments()
+        {
+            using PipeClient client = _app.Connect();
+            string id = (string)_app.Open(client, "R7DocumentOpen", File("save.docx"))["Id"];
+
+            client.Send("R7DocumentSave", $"{{\"Id\": \"{id}\"}}");
+            Assert.Equal("Document not found", Error(_app.Request(client, "R7DocumentSave", new { Id = "unknown" })));
+        }
+
+        [Fact]
+        public void CloseRemovesTheDocument()
+        {
+            using PipeClient client = _app.Connect();
+            string id = (string)_app.Open(client, "R7DocumentOpen", File("close.docx"))["Id"];
+
+            Assert.Equal("OK", _app.Request(client, "R7DocumentClose", new { Id = id }));
+            Assert.Equal("Document not found", Error(_app.Request(client, "R7DocumentClose", new { Id = id })));
+        }
+
+        [Fact]
+        public void CloseAllRemovesEveryDocument()
+        {
+            using PipeClient client = _app.Connect();
+            _app.Open(client, "R7DocumentOpen", File("all1.docx"));
+            _app.Open(client, "R7DocumentOpen", File("all2.docx"));
+
+            Assert.Equal("OK", _app.Request(client, "CloseAll", new { }));
+            Assert.Empty(App.cWork.ListDocuments);
+        }
+    }
+}
