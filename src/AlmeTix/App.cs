@@ -4,7 +4,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Net;
 using System.Security.Principal;
+using System.Text;
+using System.Threading;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace AlmeTix
@@ -16,6 +19,8 @@ namespace AlmeTix
         public static Logger Logger = default!;
         public static NamedPipeServer<string> ThisServer = default!;
         public static ClassWork cWork = default!;
+        public const int PluginPort = 8186;
+        public static HttpListener PluginListener = default!;
 
         public static void Start()
         {
@@ -41,6 +46,14 @@ namespace AlmeTix
                 ThisServer.ClientConnected += ThisServer_ClientConnected;
                 ThisServer.ClientMessage += ThisServer_ClientMessage;
                 ThisServer.Start();
+
+                // The editor's plugin reaches the host over HTTP.
+                PluginListener = new HttpListener();
+                PluginListener.Prefixes.Add($"http://localhost:{PluginPort}/");
+                PluginListener.Start();
+                Thread pluginThread = new Thread(PluginListener_Serve);
+                pluginThread.IsBackground = true;
+                pluginThread.Start();
             }
             catch(Exception err)
             {
@@ -63,6 +76,38 @@ namespace AlmeTix
             }
             catch { }
 
+        }
+
+        private static void PluginListener_Serve()
+        {
+            while (PluginListener.IsListening)
+            {
+                try
+                {
+                    HttpListenerContext context = PluginListener.GetContext();
+                    string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    string response = null;
+                    if (context.Request.HttpMethod == "POST")
+                    {
+                        if (context.Request.Url.AbsolutePath == "/createKey")
+                            response = cWork.createKey(body);
+                        else if (context.Request.Url.AbsolutePath == "/request")
+                            response = cWork.request(body);
+                        else if (context.Request.Url.AbsolutePath == "/answer")
+                            response = cWork.answer(body);
+                    }
+                    if (response == null)
+                        context.Response.StatusCode = 404;
+                    byte[] data = Encoding.UTF8.GetBytes(response ?? "");
+                    context.Response.AddHeader("Access-Control-Allow-Origin", "*");
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                    context.Response.Close();
+                }
+                catch (Exception err)
+                {
+                    Logger.Error(err);
+                }
+            }
         }
 
         private static void ThisServer_ClientConnected(NamedPipeConnection<string, string> connection) 

@@ -97,6 +97,8 @@ namespace AlmeTix.Tests
             string id = (string)_app.Open(client, "R7DocumentOpen", File("save.docx"))["Id"];
 
             client.Send("R7DocumentSave", $"{{\"Id\": \"{id}\"}}");
+            client.Send("Verify", "ping");
+            Assert.Equal("Verify\u001bpingOK", client.Receive());
             Assert.Equal("Document not found", Error(_app.Request(client, "R7DocumentSave", new { Id = "unknown" })));
         }
 
