@@ -86,7 +86,7 @@ namespace AlmeTix
                 {
                     HttpListenerContext context = PluginListener.GetContext();
                     string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                    string response = null;
+                    string response = "";
                     if (context.Request.HttpMethod == "POST")
                     {
                         if (context.Request.Url.AbsolutePath == "/createKey")
@@ -96,9 +96,7 @@ namespace AlmeTix
                         else if (context.Request.Url.AbsolutePath == "/answer")
                             response = cWork.answer(body);
                     }
-                    if (response == null)
-                        context.Response.StatusCode = 404;
-                    byte[] data = Encoding.UTF8.GetBytes(response ?? "");
+                    byte[] data = Encoding.UTF8.GetBytes(response);
                     context.Response.AddHeader("Access-Control-Allow-Origin", "*");
                     context.Response.OutputStream.Write(data, 0, data.Length);
                     context.Response.Close();
