@@ -58,6 +58,16 @@ namespace AlmeTix.Tests
             return reply;
         }
 
+        /// <summary>
+        /// Checks that a reply is an error and returns its message.
+        /// </summary>
+        public static string Error(string reply)
+        {
+            JObject json = JObject.Parse(reply);
+            Assert.True((bool)json["IsError"]);
+            return (string)json["ErrorMessage"];
+        }
+
         public void Dispose()
         {
             App.Stop();

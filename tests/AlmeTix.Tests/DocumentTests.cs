@@ -24,13 +24,6 @@ namespace AlmeTix.Tests
             return Path.Combine(_folder, name);
         }
 
-        private static string Error(string reply)
-        {
-            JObject json = JObject.Parse(reply);
-            Assert.True((bool)json["IsError"]);
-            return (string)json["ErrorMessage"];
-        }
-
         [Fact]
         public void OpenStartsAnEditorForEachFile()
         {
@@ -76,7 +69,7 @@ namespace AlmeTix.Tests
                 Assert.NotNull(docx.GetEntry("word/document.xml"));
             using (ZipArchive xlsx = ZipFile.OpenRead(File("new.xlsx")))
                 Assert.NotNull(xlsx.GetEntry("xl/workbook.xml"));
-            Assert.Equal("The file format is not supported", Error(_app.Request(client, "R7DocumentCreate", new { FileName = File("new.txt") })));
+            Assert.Equal("The file format is not supported", AppFixture.Error(_app.Request(client, "R7DocumentCreate", new { FileName = File("new.txt") })));
         }
 
         [Fact]
@@ -87,7 +80,7 @@ namespace AlmeTix.Tests
             string id = (string)_app.Open(owner, "R7DocumentOpen", File("connect.docx"))["Id"];
 
             Assert.Equal(id, (string)JObject.Parse(_app.Request(other, "R7DocumentConnect", new { FileName = "connect.docx" }))["Id"]);
-            Assert.Equal("Document not found", Error(_app.Request(other, "R7DocumentConnect", new { FileName = "none.docx" })));
+            Assert.Equal("Document not found", AppFixture.Error(_app.Request(other, "R7DocumentConnect", new { FileName = "none.docx" })));
         }
 
         [Fact]
@@ -99,7 +92,7 @@ namespace AlmeTix.Tests
             client.Send("R7DocumentSave", $"{{\"Id\": \"{id}\"}}");
             client.Send("Verify", "ping");
             Assert.Equal("Verify\u001bpingOK", client.Receive());
-            Assert.Equal("Document not found", Error(_app.Request(client, "R7DocumentSave", new { Id = "unknown" })));
+            Assert.Equal("Document not found", AppFixture.Error(_app.Request(client, "R7DocumentSave", new { Id = "unknown" })));
         }
 
         [Fact]
@@ -109,7 +102,7 @@ namespace AlmeTix.Tests
             string id = (string)_app.Open(client, "R7DocumentOpen", File("close.docx"))["Id"];
 
             Assert.Equal("OK", _app.Request(client, "R7DocumentClose", new { Id = id }));
-            Assert.Equal("Document not found", Error(_app.Request(client, "R7DocumentClose", new { Id = id })));
+            Assert.Equal("Document not found", AppFixture.Error(_app.Request(client, "R7DocumentClose", new { Id = id })));
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace AlmeTix.Tests
             Assert.Equal(id, (string)reply["Id"]);
             Assert.Equal("done", (string)reply["Answer"]);
             Assert.Equal("", Post("answer", new { s_id = "unknown", success = true, message = "done" }));
-            Assert.Equal("Document not found", (string)JObject.Parse(_app.Request(client, "CallCommand", new { Id = "unknown", Command = "save" }))["ErrorMessage"]);
+            Assert.Equal("Document not found", AppFixture.Error(_app.Request(client, "CallCommand", new { Id = "unknown", Command = "save" })));
         }
 
         [Fact]
