@@ -153,7 +153,8 @@ namespace AlmeTix
                 {
                     try
                     {
-                        if (process.Id == pid)
+                        // Pipes are per session, so only this session's instance counts.
+                        if (process.Id == pid || process.GetProcSID() != CurrentSID)
                             continue;
                         return true;
                     }

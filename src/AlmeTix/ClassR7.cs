@@ -71,11 +71,13 @@ namespace AlmeTix
                     psI.ArgumentList.Add("--ascdesktop-support-debug-info");
 
                 int[] editors_pre = GetAllEditors();
-                Process p = Process.Start(psI);
+                using Process p = Process.Start(psI);
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     p.WaitForInputIdle(10000);
                 int[] editors_post = GetAllEditors();
-                while (editors_pre.Length==editors_post.Length)
+                // Waits up to 10 s for a new editor; none comes when a running one takes the file.
+                DateTime deadline = DateTime.Now.AddSeconds(10);
+                while (GetId(editors_pre, editors_post) == 0 && DateTime.Now < deadline)
                 {
                     System.Threading.Thread.Sleep(1000);
                     editors_post = GetAllEditors();
@@ -122,7 +124,7 @@ namespace AlmeTix
             List<int> resactive = new List<int> ();
             Process[] processes = Process.GetProcessesByName("editors");
             foreach (Process editor in processes) 
-            { if (editor.GetProcSID()== App.CurrentSID) resactive.Add(editor.Id); }
+            { if (editor.GetProcSID()== App.CurrentSID) resactive.Add(editor.Id); editor.Dispose(); }
             return resactive.ToArray();
         }
 

@@ -64,13 +64,14 @@ namespace AlmeTix
 
                 // Relays answers set by the plugin through answer() back to the client pipe that
                 // owns the document. The flag is cleared before sending, so each answer is pushed
-                // once, and an exception for one document does not stop the others.
+                // once, and an exception for one document does not stop the others. An answer for a
+                // document with no client yet waits until R7DocumentConnect attaches one.
                 for (int i = 0; i < ListDocuments.Count; i++)
                 {
                     try
                     {
                         var doc = ListDocuments[i];
-                        if (doc.IsSendAnswer)
+                        if (doc.IsSendAnswer && doc.Connection != null)
                         {
                             doc.IsSendAnswer = false;
                             var request = new SherpaOffice.DataRequest { Id = doc.Id, Command = doc.Command, Answer = doc.Answer };
@@ -301,7 +302,8 @@ namespace AlmeTix
 
                 // Only one command is held per document; a new CallCommand overwrites one the
                 // plugin has not fetched yet.
-                doc.Command = json.Command;
+                lock (doc)
+                    doc.Command = json.Command;
 
                 return "";
             }
@@ -396,8 +398,10 @@ namespace AlmeTix
                 string filePath = string.Format("{0}", jsonResult.docTitle);
 
                 // May create and register a new document entry when no existing one matches the
-                // title.
-                var doc = GetDocument(filePath);
+                // title. The list is locked meanwhile, so the message thread cannot change it.
+                SherpaOffice.OfficeDocument doc;
+                lock (ListDocuments.SyncRoot)
+                    doc = GetDocument(filePath);
                 if (doc == null)
                     return "";
 
@@ -512,11 +516,13 @@ namespace AlmeTix
                     return "";
 
                 dynamic result = new ExpandoObject();
-                result.cmd = doc.Command;
-
-                // The command is cleared once handed out, so each command reaches the plugin only
-                // once.
-                doc.Command = "";
+                // The command is cleared once handed out, under the same lock as CallCommand, so
+                // each command reaches the plugin only once and a newer one is not lost.
+                lock (doc)
+                {
+                    result.cmd = doc.Command;
+                    doc.Command = "";
+                }
 
                 string ase = JsonConvert.SerializeObject(result);
                 return ase;

@@ -34,7 +34,7 @@ namespace AlmeTix
         {
             try
             {
-                var proc= Process.GetProcessById(id);
+                using var proc= Process.GetProcessById(id);
                 return !proc.HasExited;
             }
             catch 
@@ -56,7 +56,7 @@ namespace AlmeTix
             {
                 path = str.Substring(8);
             }
-            path = path.Replace("/", "\\");
+            path = path.Replace('/', Path.DirectorySeparatorChar);
             return path;
 
         }

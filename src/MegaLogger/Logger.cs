@@ -2,6 +2,7 @@ namespace MegaLogger
 {
 	using System;
 	using System.Diagnostics;
+	using System.Globalization;
 	using System.IO;
 	using System.Runtime.CompilerServices;
 	using System.Security.Policy;
@@ -121,8 +122,11 @@ namespace MegaLogger
 					string exeProcessFileName = Process.GetCurrentProcess().MainModule.FileName;
 					// folder of process file
 					MainPath = Path.GetDirectoryName(exeProcessFileName);
+				}
+				if (String.IsNullOrEmpty(FileLogName))
+				{
 					// process file name
-					FileLogName = Path.GetFileNameWithoutExtension(exeProcessFileName);
+					FileLogName = Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule.FileName);
 				}
 				// create logger directory
 				if (!Directory.Exists(MainPath))
@@ -488,7 +492,7 @@ namespace MegaLogger
 					System.IO.DirectoryInfo dirInfo = new DirectoryInfo(logDir);
 					DateTime Dt = new DateTime(dirInfo.CreationTime.Year, dirInfo.CreationTime.Month, dirInfo.CreationTime.Day);
 					double TotalDays = (dateTimeNow - Dt).TotalDays;
-					if (TotalDays >= AutoDeleteLogsDays)
+					if (TotalDays >= AutoDeleteLogsDays && DateTime.TryParseExact(dirInfo.Name, "yyyy_MM_dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
 					{
 						dirInfo.Delete(true);
 					}

@@ -3,6 +3,7 @@ using SherpaOffice;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace AlmeTix.Tests
@@ -37,25 +38,42 @@ namespace AlmeTix.Tests
             Assert.Equal((int)first["ProcessId"], App.cWork.ListDocuments.Get2Id((string)first["Id"]).ProcessId);
         }
 
-        [Fact]
-        public void OpenWithoutR7OfficeFails()
+        /// <summary>
+        /// Opens a file through a ClassR7 that looks for R7-Office under the test's folder.
+        /// </summary>
+        private DataRequest OpenInFolder(string fileName)
         {
             string current = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(_folder);
-            ClassR7 r7;
             try
             {
-                r7 = new ClassR7();
+                ClassR7 r7 = new ClassR7();
+                DataRequest request = new DataRequest { FileName = fileName };
+                Assert.True(Task.Run(() => r7.R7DocumentOpen(ref request)).Wait(30000));
+                return request;
             }
             finally
             {
                 Directory.SetCurrentDirectory(current);
             }
-            DataRequest request = new DataRequest { FileName = File("a.docx") };
-            r7.R7DocumentOpen(ref request);
+        }
+
+        [Fact]
+        public void OpenWithoutR7OfficeOrANewEditor()
+        {
+            DataRequest request = OpenInFolder(File("a.docx"));
 
             Assert.True(request.IsError);
             Assert.Equal("R7-Office not found in R7-Office.", request.ErrorMessage);
+
+            // A launcher that hands the file to an editor already running starts no new one.
+            Directory.CreateDirectory(File("R7-Office"));
+            System.IO.File.WriteAllText(File("R7-Office/DesktopEditors.exe"), "#!/bin/sh\nexit 0\n");
+            System.IO.File.SetUnixFileMode(File("R7-Office/DesktopEditors.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            request = OpenInFolder(File("a.docx"));
+
+            Assert.False(request.IsError, request.ErrorMessage);
+            Assert.Equal(0, request.ProcessId);
         }
 
         [Fact]

@@ -30,14 +30,23 @@ namespace AlmeTix.Tests
         }
 
         [Fact]
-        public void DatesWriteIntoTheDayFolder()
+        public void DatesWriteIntoTheDayFolderAndDeleteOnlyOldDayFolders()
         {
             string folder = NewFolder();
+            string oldDay = Path.Combine(folder, DateTime.Now.AddDays(-30).ToString("yyyy_MM_dd"));
+            string other = Path.Combine(folder, "other");
+            foreach (string old in new[] { oldDay, other })
+            {
+                Directory.CreateDirectory(old);
+                Directory.SetCreationTime(old, DateTime.Now.AddDays(-30));
+            }
             Logger logger = Logger.InitializeDates(folder, "test");
             logger.Write("hello");
 
             string[] files = Directory.GetFiles(Path.Combine(folder, DateTime.Now.ToString("yyyy_MM_dd")), "*.log");
             Assert.Contains("hello", File.ReadAllText(Assert.Single(files)));
+            Assert.False(Directory.Exists(oldDay));
+            Assert.True(Directory.Exists(other));
             Directory.Delete(folder, true);
         }
     }
