@@ -121,11 +121,11 @@ namespace AlmeTix
 
         private int[] GetAllEditors()
         {
-            List<int> resactive = new List<int> ();
+            List<int> result = new List<int> ();
             Process[] processes = Process.GetProcessesByName("editors");
             foreach (Process editor in processes) 
-            { if (editor.GetProcSID()== App.CurrentSID) resactive.Add(editor.Id); editor.Dispose(); }
-            return resactive.ToArray();
+            { if (editor.GetProcSID()== App.CurrentSID) result.Add(editor.Id); editor.Dispose(); }
+            return result.ToArray();
         }
 
         private void Initialize()

@@ -208,7 +208,7 @@ namespace AlmeTix
             {
                 var json = JsonConvert.DeserializeObject<SherpaOffice.DataRequest>(message);
 
-                var doc = ListDocuments.Get2Id(json.Id);
+                var doc = ListDocuments.GetById(json.Id);
                 if (doc == null)
                 {
                     return GenerateAnswerError<SherpaOffice.OfficeDocument>($"Document not found");
@@ -241,7 +241,7 @@ namespace AlmeTix
             {
                 var json = JsonConvert.DeserializeObject<SherpaOffice.DataRequest>(message);
 
-                var doc = ListDocuments.Get2Id(json.Id);
+                var doc = ListDocuments.GetById(json.Id);
                 if (doc == null)
                 {
                     return GenerateAnswerError<SherpaOffice.OfficeDocument>($"Document not found");
@@ -262,7 +262,7 @@ namespace AlmeTix
 
                 // Documents are matched by file name here, not by Id, and the caller's connection
                 // replaces the stored one, so answers are then sent to the newly connected client.
-                var doc = ListDocuments.Get2Title(json.FileName);
+                var doc = ListDocuments.GetByTitle(json.FileName);
 
                 if (doc == null)
                 {
@@ -293,7 +293,7 @@ namespace AlmeTix
             {
                 var json = JsonConvert.DeserializeObject<SherpaOffice.DataRequest>(message);
 
-                var doc = ListDocuments.Get2Id(json.Id);
+                var doc = ListDocuments.GetById(json.Id);
 
                 if (doc == null)
                 {
@@ -430,7 +430,7 @@ namespace AlmeTix
             {
                 // Drops entries whose editor process is no longer running; i-- makes up for the
                 // shift after RemoveAt so no entry is skipped.
-                if (!Extensions.ProcessExits(ListDocuments[i].ProcessId))
+                if (!Extensions.ProcessExists(ListDocuments[i].ProcessId))
                 {
                     ListDocuments.RemoveAt(i);
                     i--;
@@ -459,7 +459,7 @@ namespace AlmeTix
             }
             // With no match, a new entry is made with no connection; answers for it cannot reach a
             // client until R7DocumentConnect attaches one.
-            var doc2 = new SherpaOffice.OfficeDocument { FileName = docTitle, ProcessId = Extensions.GetFirstEditors(), Connection = null };
+            var doc2 = new SherpaOffice.OfficeDocument { FileName = docTitle, ProcessId = Extensions.GetFirstEditor(), Connection = null };
             ListDocuments.Add(doc2);
 
             return doc2;
@@ -480,7 +480,7 @@ namespace AlmeTix
                 string s_key = string.Format("{0}", jsonResult.s_id);
                 string message = string.Format("{0}", jsonResult.message);
 
-                var doc = ListDocuments.Get2Id(s_key);
+                var doc = ListDocuments.GetById(s_key);
                 if (doc == null)
                     return "";
 
@@ -510,7 +510,7 @@ namespace AlmeTix
 
                 string s_key = string.Format("{0}", jsonResult.s_id);
 
-                var doc = ListDocuments.Get2Id(s_key);
+                var doc = ListDocuments.GetById(s_key);
                 // An empty reply tells the plugin there is nothing pending for this key.
                 if (doc == null || doc.Command.IsEmpty())
                     return "";

@@ -30,7 +30,7 @@ namespace AlmeTix
         /// True only while a process with this id exists and has not exited; any lookup or access
         /// failure counts as not running.
         /// </summary>
-        public static bool ProcessExits(this int id)
+        public static bool ProcessExists(this int id)
         {
             try
             {
@@ -75,7 +75,7 @@ namespace AlmeTix
         /// <summary>
         /// Returns the first document whose Id matches exactly (ordinal, case-sensitive), or null.
         /// </summary>
-        public static OfficeDocument Get2Id(this SynchronizedCollection<OfficeDocument> list, String id)
+        public static OfficeDocument GetById(this SynchronizedCollection<OfficeDocument> list, String id)
         {
             foreach (OfficeDocument doc in list)
             {
@@ -84,7 +84,7 @@ namespace AlmeTix
             }
             return null;
         }
-        public static OfficeDocument Get2Title(this SynchronizedCollection<OfficeDocument> list, String title)
+        public static OfficeDocument GetByTitle(this SynchronizedCollection<OfficeDocument> list, String title)
         {
             // With no title, returns the first document that has no connection or a disconnected
             // one.
@@ -150,7 +150,7 @@ namespace AlmeTix
         /// <summary>
         /// Returns the id of the first process named "editors", or 0 if there is none.
         /// </summary>
-        public static int GetFirstEditors()
+        public static int GetFirstEditor()
         {
             var processes = Process.GetProcessesByName("editors");
             if (processes.Length > 0)

@@ -61,7 +61,7 @@ namespace MegaLogger
 
 		private bool IsInitialized = false;
 
-		private object WriteLogAsync = new object();
+		private object WriteLogLock = new object();
 
 		private string CurrentDate = "";
 		#endregion
@@ -301,7 +301,7 @@ namespace MegaLogger
 			if (!IsWriteLog) { return; }
 
 			// Using the lock to prevent multiple threads from writing to the log at the same time.
-			lock (WriteLogAsync)
+			lock (WriteLogLock)
 			{
 				// logger type: logging to a single file with limited size
 				if (Type == LoggerType.Files)

@@ -52,7 +52,7 @@ namespace AlmeTix.Tests
         {
             JObject reply = JObject.Parse(Request(client, command, new { FileName = fileName }));
             Assert.False((bool)reply["IsError"], (string)reply["ErrorMessage"]);
-            int processId = App.cWork.ListDocuments.Get2Id((string)reply["Id"]).ProcessId;
+            int processId = App.cWork.ListDocuments.GetById((string)reply["Id"]).ProcessId;
             Editors.Add(processId);
             Assert.Equal("editors", Process.GetProcessById(processId).ProcessName);
             return reply;

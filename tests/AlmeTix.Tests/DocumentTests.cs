@@ -35,7 +35,7 @@ namespace AlmeTix.Tests
             Assert.Equal(File("a.docx"), (string)first["FileName"]);
             Assert.NotEqual((string)first["Id"], (string)second["Id"]);
             Assert.NotEqual((int)first["ProcessId"], (int)second["ProcessId"]);
-            Assert.Equal((int)first["ProcessId"], App.cWork.ListDocuments.Get2Id((string)first["Id"]).ProcessId);
+            Assert.Equal((int)first["ProcessId"], App.cWork.ListDocuments.GetById((string)first["Id"]).ProcessId);
         }
 
         /// <summary>
