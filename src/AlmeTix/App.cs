@@ -115,8 +115,7 @@ namespace AlmeTix
  
         private static string RootPath()
         {
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalroNo Data");
-            return path;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalroNo Data");
         }
 
 
@@ -140,7 +139,7 @@ namespace AlmeTix
 
             int sid = 23;
             foreach (char c in who)
-                sid = sid * 31 + (int)c;
+                sid = sid * 31 + c;
             return sid;
         }
 

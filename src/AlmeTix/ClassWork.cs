@@ -35,7 +35,7 @@ namespace AlmeTix
         /// Runs on a background thread until Stop sets WorkStop; it polls every 100 ms, first
         /// draining queued client messages, then pushing pending answers.
         /// </summary>
-        private async void ThreadMessagesProcessed()
+        private void ThreadMessagesProcessed()
         {
             // cR7 is created on this thread before the loop, so the open and create handlers only
             // run after it exists.
@@ -120,9 +120,7 @@ namespace AlmeTix
             answer.IsError = true;
             answer.ErrorMessage = message;
 
-            string ase = JsonConvert.SerializeObject(answer, Formatting.None);
-
-            return ase;
+            return JsonConvert.SerializeObject(answer, Formatting.None);
         }
 
         private void ProcessedMessage(NamedPipeWrapper.NamedPipeConnection<string, string> connection, string command, string message)
@@ -193,8 +191,7 @@ namespace AlmeTix
                         FileName = json.FileName,
                     };
 
-                    string ase = JsonConvert.SerializeObject(answer);
-                    return ase;
+                    return JsonConvert.SerializeObject(answer);
                 }
             }
             catch (Exception e)
@@ -279,8 +276,7 @@ namespace AlmeTix
                     FileName = doc.FileName,
                 };
 
-                string ase = JsonConvert.SerializeObject(answer);
-                return ase;
+                return JsonConvert.SerializeObject(answer);
             }
             catch (Exception e)
             {
@@ -339,8 +335,7 @@ namespace AlmeTix
                         FileName = json.FileName,
                     };
 
-                    string ase = JsonConvert.SerializeObject(answer);
-                    return ase;
+                    return JsonConvert.SerializeObject(answer);
                 }
             }
             catch (Exception e)
@@ -524,8 +519,7 @@ namespace AlmeTix
                     doc.Command = "";
                 }
 
-                string ase = JsonConvert.SerializeObject(result);
-                return ase;
+                return JsonConvert.SerializeObject(result);
             }
             catch (Exception e)
             {

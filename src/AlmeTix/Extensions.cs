@@ -45,8 +45,7 @@ namespace AlmeTix
     
         public static String ToURL(this string str)
         {
-            string url = "file:///" + str.Replace("\\", "/");
-            return url;
+            return "file:///" + str.Replace("\\", "/");
         }
 
         public static string ToPath(this string str)
@@ -120,8 +119,7 @@ namespace AlmeTix
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 string owner = GetProcessOwner(proc.Id);
-                int sid = GetProcSessionId(owner);
-                return sid;
+                return GetProcSessionId(owner);
             }
             else
             {
@@ -136,10 +134,9 @@ namespace AlmeTix
         /// </summary>
         private static int GetProcSessionId(string username)
         {
-            string input = username;
             int byteSum = 0;
 
-            foreach (char c in input)
+            foreach (char c in username)
             {
                 byteSum += (byte)c;
             }
