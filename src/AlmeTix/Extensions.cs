@@ -231,12 +231,3 @@ namespace AlmeTix
         }
     }
     }
-
-namespace MegaLogger
-{
-    public enum LoggerType
-    {
-        Files,
-        Dates
-    }
-}

@@ -1,0 +1,8 @@
+namespace MegaLogger
+{
+    public enum LoggerType
+    {
+        Files,
+        Dates
+    }
+}
